@@ -1,7 +1,5 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Administration.Health;
-using Microsoft.SharePoint.JSGrid;
 
 using System;
 using System.IO;
@@ -57,7 +55,7 @@ namespace SeltaNia
 
             // *** NBR ITEMS *******************************************************************************
             //
-            int nbrDocItems = _NbrItems;
+            nbrDocItems = _NbrItems;
             if (isTile && System.Web.HttpContext.Current.Request.QueryString["count"] != null) nbrDocItems = int.Parse(System.Web.HttpContext.Current.Request.QueryString["count"]);
             if (nbrDocItems < 0)
             {
@@ -371,7 +369,7 @@ namespace SeltaNia
                 if (trace) dmp += "<li>Site Name=" + siteName;
                 siteCollections = new ArrayList();
                 multipleSiteCollections = false;
-                bool groupBySites = _GroupBySites;
+                groupBySites = _GroupBySites;
                 if (isTile && System.Web.HttpContext.Current.Request.QueryString["groupbysites"] != null) groupBySites = (System.Web.HttpContext.Current.Request.QueryString["groupbysites"] == "1");
                 if (groupByLibraries || groupByCustom) groupBySites = false;
 
@@ -412,7 +410,7 @@ namespace SeltaNia
                 if (string.IsNullOrEmpty(docTitle)) docTitle = "Title";
                 descriptionField = "";
                 listID = "101";
-                ListTypes listType = _ListType;
+                listType = _ListType;
                 if (isTile && System.Web.HttpContext.Current.Request.QueryString["listtype"] != null) listType = (ListTypes)Enum.Parse(typeof(ListTypes), System.Web.HttpContext.Current.Request.QueryString["listtype"]);
                 switch (listType)
                 {
@@ -776,7 +774,7 @@ namespace SeltaNia
                     if (trace) dmp += "<hr>processing Sitecoll:" + siteColl;
                     if (aeTrace < 101) return;
 
-                    getSites = new SPSecurity.CodeToRunElevated(this.getSubSites);
+                    getSites = new SPSecurity.CodeToRunElevated(delegate { getSubSites(siteColl); });
                     SPSecurity.RunWithElevatedPrivileges(getSites);
 
                     // cleanup

@@ -161,7 +161,7 @@ namespace SeltaNia {
         string grp = "";
         if (!string.IsNullOrEmpty(headerText)) {
           string dot = "";
-          if (tableLayout && showPictures != Pictures.NoPictures) dot = "<td>&nbsp;</td>";
+          if (tableLayout && showPictures != Pictures.none) dot = "<td>&nbsp;</td>";
           if (headerText.Contains("["))
             grp = "<tr>" + dot +
              headerText.Replace("[", "<td style='padding-left:3px;font-size:12px;" + headerCSS + "'>").Replace("]", "</td>") + "</tr>";

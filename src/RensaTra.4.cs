@@ -776,7 +776,7 @@ namespace SeltaNia
                         }
                         string pageUrl = tList.ParentWebUrl;
 
-                    if (settings.part.trace && source.listType == ListTypes.Docs)
+                    if (settings.part.trace && source.listType == ListTypes.Document)
                     {
                         if (source.checkOutUser) { settings.part.dmp += "<br>CheckedOut to:" + dataRowView["CheckoutUser"]; }
                         settings.part.dmp += "<br>Moderation Status=" + dataRowView["_ModerationStatus"];
@@ -1914,7 +1914,7 @@ namespace SeltaNia
                     }
                     else if (settings.part.customLayout)
                     {
-                        string newItemLayout = settings.itemTemplate;
+                        string newItemLayout = settings.ItemTemplate;
                         if (newItemLayout == "Cards")
                         {
                             int r1 = 10;

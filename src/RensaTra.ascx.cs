@@ -9,8 +9,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Security;
-using Microsoft.SharePoint.Taxonomy;
 using System.Globalization;
 
 namespace SeltaNia

@@ -681,86 +681,12 @@ namespace SeltaNia {
 
         private IWebPartField myProvider;
 
-        public enum Dates {
-	
-            Created,
-	
-            Modified,
-	
-            CreatedOrModified,
-	
-            LastAccessed,
-	
-            /// <summary>
-            /// Default is the last member of each enum here. Inserting a member before it changes
-            /// the numbers of the members after it.
-            /// </summary>
-            Default,
-        }
-        
-        public enum TitleColumns {
-	
-            Title,
-	
-            DisplayName,
-	
-            TitleOrDisplayName,
-	
-            FileLeafRef,
-	
-            FileRef,
-        }
-        
-        public enum ListTypes {
-	
-            DocumentLibrary,
-	
-            AssetLibrary,
-	
-            PictureLibrary,
-	
-            Announcements,
-	
-            Contacts,
-	
-            DistributionList,
-	
-            Survey,
-	
-            WebPageLibrary,
-	
-            Events,
-	
-            Links,
-	
-            Tasks,
-	
-            Default,
-        }
-        
-        public enum Pictures {
-	
-            None,
-	
-            User,
-	
-            UPSProfile,
-	
-            Avatar,
-	
-            PersonProfile,
-	
-            ModifiedBy,
-	
-            Default,
-        }
-        
         /// <summary>
         /// Supplies the custom editor part for the tool pane. Its ID is built from this web part's
         /// ID, so two instances on one page get distinct editor IDs. For example, a web part with
         /// ID "wp1" gets an editor part with ID "wp1_editorPart".
         /// </summary>
-        public override EditorPartCollection CreateEditorParts() {
+        public virtual EditorPartCollection CreateEditorParts() {
             ArrayList oArrayList = new ArrayList();
             MyEditor ep = new MyEditor();
             ep.ID = (this.ID + "_editorPart");
