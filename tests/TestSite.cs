@@ -45,7 +45,7 @@ namespace SeltaNia.Tests
   <user id='2' name='Bob Stone' login='demo\bob' EMail='bob@test' Picture='' />
   <site url='/'>
     <web id='{00000000-0000-0000-0000-00000000000A}' url='/' title='Home' logo='/logo-home.png'>
-      <list id='{00000000-0000-0000-0000-000000000001}' title='Documents' template='101' folder='Shared Documents'>
+      <list id='{00000000-0000-0000-0000-000000000001}' title='Documents' template='101' folder='Shared Documents' contributors='2'>
         <item ID='1' file='Alpha.docx' Title='Alpha' Author='1' Created='" + Day(1) + @"' Modified='" + Day(1) + @"' FileSizeDisplay='2048' Category='Red' Description='first doc' Flag='1' />
         <item ID='2' file='Gamma.pdf' Title='Gamma' Author='2' Created='" + Day(5) + @"' Modified='" + Day(0) + @"' FileSizeDisplay='500' Category='Blue' Flag='0' />
         <item ID='3' file='Folder1/Epsilon.xlsx' Title='Epsilon' Author='1' Created='" + Day(9) + @"' Modified='" + Day(9) + @"' FileSizeDisplay='100' Category='Red' Flag='1' />
@@ -110,8 +110,8 @@ namespace SeltaNia.Tests
             foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
                 form[m.Groups[1].Value] = HttpUtility.HtmlDecode(m.Groups[2].Value);
             for (int i = 0; i < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
-            string body = string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value)));
-            return Check(Host.Process("POST", url, new[] { "User-Agent: Mozilla/5.0 Firefox/120", "Content-Type: application/x-www-form-urlencoded" }, Encoding.UTF8.GetBytes(body), 8080));
+            byte[] body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+            return Check(Host.Process("POST", url, new[] { "User-Agent: Mozilla/5.0 Firefox/120", "Content-Type: application/x-www-form-urlencoded", "Content-Length: " + body.Length }, body, 8080));
         }
 
         private static string Check(AppResponse response)

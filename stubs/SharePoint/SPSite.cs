@@ -73,7 +73,11 @@ namespace Microsoft.SharePoint
         public SPSite(string requestUrl)
         {
             requestPath = SPContent.PathOf(requestUrl);
-            Element = SPContent.Longest(SPContent.Root.Elements("site"), requestPath);
+            Uri uri;
+            bool here = !requestUrl.StartsWith("/") && Uri.TryCreate(requestUrl, UriKind.Absolute, out uri)
+                ? string.Equals(uri.GetLeftPart(UriPartial.Authority), SPContent.Authority, StringComparison.OrdinalIgnoreCase)
+                : requestUrl.StartsWith("/");
+            if (here) Element = SPContent.Longest(SPContent.Root.Elements("site"), requestPath);
             if (Element == null) throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
         }
 
