@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Data;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
 
 namespace SeltaNia
 {

@@ -133,6 +133,11 @@ namespace SeltaNia.Tests
             string html = site.Page("htmlcache.aspx", "Options='htmlcache=5'");
             site.Get(html);
             Assert.Contains("HTML fetched from cache", site.Get(html + "?AEtrace=1"));
+            string perUser = site.Page("usercache.aspx", "Options='htmlcache=5|cachetype=1'");
+            site.Get(perUser);
+            site.Content(TestSite.DefaultContent.Replace("currentUser='1'", "currentUser='2'"));
+            try { Assert.DoesNotContain("HTML fetched from cache", site.Get(perUser + "?AEtrace=1")); }
+            finally { site.Content(TestSite.DefaultContent); }
         }
 
         [Fact]
@@ -153,10 +158,10 @@ namespace SeltaNia.Tests
         [Fact]
         public void TileDisabledAndTraceModes()
         {
-            string tile = site.Get(site.Page("tile.aspx", "") + "?wp=1&count=1&footer=all");
+            string tile = site.Get(site.Page("tile.aspx", "") + "?wp=1&count=1&footer=EndOfTile");
             Assert.Single(TestSite.Titles(tile));
             Assert.Contains("Evaluation Version</font></a><br>", tile);
-            Assert.Contains("all", tile);
+            Assert.Contains("EndOfTile", tile);
             Assert.Contains("getElementById('AEIF_frame1')", site.Get(site.Page("ifr.aspx", "") + "?ifr=frame1"));
             Assert.Empty(TestSite.Titles(site.Get(site.Page("off.aspx", "Title='Docs/disabled'"))));
             Assert.Contains("<b>PRERENDER</b>", site.Get(site.Page("trace.aspx", "Options='trace=1'")));
