@@ -39,6 +39,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        // The absolute URL of a server-relative one.
+        public static string Absolute(string serverRelativeUrl)
+        {
+            return Authority + (serverRelativeUrl == "/" ? "" : serverRelativeUrl);
+        }
+
         public static string Attr(XElement e, string name, string fallback = "")
         {
             XAttribute a = e.Attribute(name);
@@ -48,7 +54,7 @@ namespace Microsoft.SharePoint
         public static string PathOf(string url)
         {
             Uri uri;
-            string path = Uri.TryCreate(url, UriKind.Absolute, out uri) ? Uri.UnescapeDataString(uri.AbsolutePath) : url;
+            string path = !url.StartsWith("/") && Uri.TryCreate(url, UriKind.Absolute, out uri) ? Uri.UnescapeDataString(uri.AbsolutePath) : url;
             return path.Length > 1 ? path.TrimEnd('/') : path;
         }
 
@@ -73,17 +79,17 @@ namespace Microsoft.SharePoint
         public SPSite(string requestUrl)
         {
             requestPath = SPContent.PathOf(requestUrl);
+            // A server-relative URL, or an absolute one on this server.
             Uri uri;
-            bool here = !requestUrl.StartsWith("/") && Uri.TryCreate(requestUrl, UriKind.Absolute, out uri)
-                ? string.Equals(uri.GetLeftPart(UriPartial.Authority), SPContent.Authority, StringComparison.OrdinalIgnoreCase)
-                : requestUrl.StartsWith("/");
+            bool here = requestUrl.StartsWith("/") || (Uri.TryCreate(requestUrl, UriKind.Absolute, out uri)
+                && string.Equals(uri.GetLeftPart(UriPartial.Authority), SPContent.Authority, StringComparison.OrdinalIgnoreCase));
             if (here) Element = SPContent.Longest(SPContent.Root.Elements("site"), requestPath);
             if (Element == null) throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
         }
 
         public string ServerRelativeUrl { get { return SPContent.Attr(Element, "url"); } }
 
-        public string Url { get { return SPContent.Authority + (ServerRelativeUrl == "/" ? "" : ServerRelativeUrl); } }
+        public string Url { get { return SPContent.Absolute(ServerRelativeUrl); } }
 
         public SPWeb RootWeb { get { return new SPWeb(this, Element.Elements("web").First(w => SPContent.Attr(w, "url") == ServerRelativeUrl)); } }
 

@@ -27,7 +27,7 @@ namespace Microsoft.SharePoint
 
         public string ServerRelativeUrl { get { return SPContent.Attr(Element, "url"); } }
 
-        public string Url { get { return SPContent.Authority + (ServerRelativeUrl == "/" ? "" : ServerRelativeUrl); } }
+        public string Url { get { return SPContent.Absolute(ServerRelativeUrl); } }
 
         public string SiteLogoUrl { get { return SPContent.Attr(Element, "logo"); } }
 

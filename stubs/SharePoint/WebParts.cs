@@ -59,6 +59,11 @@ namespace System.Web.UI.WebControls.WebParts
 
         private string Key(WebPart part) { return Page.Request.Path.ToLower() + "|" + part.ID; }
 
+        private XElement Saved(XElement store, WebPart part)
+        {
+            return store.Elements("part").FirstOrDefault(p => (string)p.Attribute("key") == Key(part));
+        }
+
         private static IEnumerable<PropertyInfo> Personalizable(WebPart part)
         {
             return part.GetType().GetProperties().Where(p => p.IsDefined(typeof(PersonalizableAttribute), true) && p.CanWrite);
@@ -72,7 +77,7 @@ namespace System.Web.UI.WebControls.WebParts
             XElement store = File.Exists(StoreFile) ? XElement.Load(StoreFile) : new XElement("personalization");
             foreach (WebPart part in WebParts)
             {
-                XElement saved = store.Elements("part").FirstOrDefault(p => (string)p.Attribute("key") == Key(part));
+                XElement saved = Saved(store, part);
                 Dictionary<PropertyInfo, object> values = new Dictionary<PropertyInfo, object>();
                 foreach (PropertyInfo property in Personalizable(part))
                 {
@@ -113,7 +118,7 @@ namespace System.Web.UI.WebControls.WebParts
                 {
                     object now = value.Key.GetValue(part.Key, null);
                     if (Equals(now, value.Value)) continue;
-                    XElement saved = store.Elements("part").FirstOrDefault(p => (string)p.Attribute("key") == Key(part.Key));
+                    XElement saved = Saved(store, part.Key);
                     if (saved == null) store.Add(saved = new XElement("part", new XAttribute("key", Key(part.Key))));
                     saved.SetAttributeValue(value.Key.Name, TypeDescriptor.GetConverter(value.Key.PropertyType).ConvertToInvariantString(now));
                     dirty = true;
