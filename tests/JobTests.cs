@@ -91,6 +91,7 @@ namespace SeltaNia.Tests
             Assert.Contains("resetAEDRfilter(\"search\",1)", first);
             Assert.Equal(new[] { "Gamma" }, TestSite.Titles(site.Post(url, first, "search$AEDRsearchtbox0", "amm", "search$AEDRFilterButton", " Go ")));
             Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(site.Post(url, first, "search$AEDRsearchcombo1", "Blue", "search$AEDRFilterButton", " Go ")));
+            Assert.Contains("value=\"ann\"", site.Get(site.Page("uid.aspx", "SearchFilter='Me|Title={uid}'")));
         }
 
         [Fact]
@@ -177,6 +178,35 @@ namespace SeltaNia.Tests
             Assert.Contains("href='/Shared Documents/Alpha.docx?web=1'", site.Get(site.Page("owa.aspx", "NbrItems='1' Options='owa=1'")));
             Assert.Contains("WordViewer.aspx?id=", site.Get(site.Page("o365.aspx", "NbrItems='1' Office365Links='true'")));
             Assert.Contains("Forms/DispForm.aspx?ID=1", site.Get(site.Page("detail.aspx", "NbrItems='1' TableLayout='true' Options='detailview=1'")));
+        }
+
+        [Fact]
+        public void PrintPageShowsTheListedDocuments()
+        {
+            string html = site.Get(site.Page("print.aspx", "NbrItems='2' Options='extracolumn2=Category|print=Print list'"));
+            Assert.Contains("/_layouts/15/SeltaNia/print.aspx?library=&cache=AEDRprintprint_1'", html);
+            string print = site.Get("/_layouts/15/SeltaNia/print.aspx?library=Docs&cache=AEDRprintprint_1");
+            Assert.Contains("<h2 id=\"heading\">Docs</h2>", print);
+            Assert.Contains("<tr><td>Alpha</td><td>Red</td></tr><tr><td>Beta</td><td>Blue</td></tr></table>", print);
+            Assert.Contains("There is nothing to print.", site.Get("/_layouts/15/SeltaNia/print.aspx?cache=gone"));
+        }
+
+        [Fact]
+        public void SendPageMailsTheDocumentLink()
+        {
+            string url = "/_layouts/15/SeltaNia/email.aspx?library=http:%2F%2F127.0.0.1:8080%2Fsub%2FSub%20Docs&id=1&from=ann@test&to=bob@test&subject=For%20you&body=See:&text=Send%20it";
+            string form = site.Get(url);
+            Assert.Contains("Send it", form);
+            Assert.Contains("value=\"bob@test\"", form);
+            string mailFolder = Path.Combine(site.Folder, "App_Data", "mail");
+            Assert.Contains("The e-mail was sent.", site.Post(url, form, "to", "cora@test", "subject", "For you", "body", "See:", "send", "Send"));
+            string mail = File.ReadAllText(Directory.GetFiles(mailFolder).Single());
+            Assert.Contains("From: ann@test", mail);
+            Assert.Contains("To: cora@test", mail);
+            Assert.Contains("Subject: For you", mail);
+            Assert.Contains("See:\r\nhttp://127.0.0.1:8080/sub/Sub%20Docs/Beta.pptx", mail);
+            Assert.Contains("Error: The e-mail could not be sent.", site.Post(url, form, "to", "", "subject", "For you", "body", "See:", "send", "Send"));
+            Assert.Single(Directory.GetFiles(mailFolder));
         }
     }
 }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SeltaNia.Tests
 {
-    // A site folder with the example's bin and web.config, a content file made here, and a page per test,
+    // A site folder with the example's bin, _layouts and web.config, a content file made here, and a page per test,
     // processed by ASP.NET through the example's host.
     public sealed class TestSite : IDisposable
     {
@@ -25,11 +25,14 @@ namespace SeltaNia.Tests
         public TestSite()
         {
             string example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example"));
-            Directory.CreateDirectory(Path.Combine(Folder, "bin"));
             Directory.CreateDirectory(Path.Combine(Folder, "App_Data"));
             Directory.CreateDirectory(Path.Combine(Folder, "sub"));
-            foreach (string file in Directory.GetFiles(Path.Combine(example, "bin")))
-                File.Copy(file, Path.Combine(Folder, "bin", Path.GetFileName(file)));
+            foreach (string file in new[] { "bin", "_layouts" }.SelectMany(folder => Directory.GetFiles(Path.Combine(example, folder), "*", SearchOption.AllDirectories)))
+            {
+                string copy = Path.Combine(Folder, file.Substring(example.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
             File.Copy(Path.Combine(example, "web.config"), Path.Combine(Folder, "web.config"));
             Content(DefaultContent);
             Host = AppHost.Create(Folder);

@@ -269,12 +269,14 @@ namespace Microsoft.SharePoint
             get { XAttribute a = element.Attribute(field); return a == null ? null : a.Value; }
         }
 
+        // The item's file, relative to its web.
+        public string Url { get { return list.RootFolder.Url + "/" + SPContent.Attr(element, "file"); } }
+
         public SPFile File
         {
             get
             {
-                string path = list.RootFolder.Url + "/" + SPContent.Attr(element, "file");
-                string folder = path.Substring(0, path.LastIndexOf('/'));
+                string folder = Url.Substring(0, Url.LastIndexOf('/'));
                 return new SPFile { ParentFolder = new SPFolder { Url = folder, Name = folder.Substring(folder.LastIndexOf('/') + 1) } };
             }
         }

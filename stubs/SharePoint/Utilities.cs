@@ -2,8 +2,13 @@
 // connection types of Microsoft.SharePoint.WebPartPages that the web part calls.
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
+using System.Net.Mail;
 using System.Web;
+using System.Web.Hosting;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
@@ -47,6 +52,34 @@ namespace Microsoft.SharePoint.Utilities
             if (bytes < 1024) return bytes + " bytes";
             if (bytes < 1024 * 1024) return (bytes / 1024) + " KB";
             return (bytes / (1024.0 * 1024)).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " MB";
+        }
+
+        // Hands the message on to System.Net.Mail. Mono's SmtpClient takes the host from system.net/mailSettings
+        // but not a pickup folder, which is set here; one written "~/..." lies in the site. As SharePoint does,
+        // answers false when the message could not be sent.
+        public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody)
+        {
+            try
+            {
+                using (SmtpClient client = new SmtpClient())
+                using (MailMessage message = new MailMessage(messageHeaders["from"], messageHeaders["to"], messageHeaders["subject"], messageBody))
+                {
+                    message.IsBodyHtml = messageHeaders["content-type"] != "text/plain";
+                    SmtpSection settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                    if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        string folder = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                        client.DeliveryMethod = settings.DeliveryMethod;
+                        client.PickupDirectoryLocation = Directory.CreateDirectory(folder.StartsWith("~") ? HostingEnvironment.MapPath(folder) : folder).FullName;
+                    }
+                    client.Send(message);
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 
