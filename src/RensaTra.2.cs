@@ -160,7 +160,7 @@ namespace SeltaNia
                     case "author": author = s2; break;
                     case "sortby": sortby = s2; break;
                     case "picturecss": pictureStyle = s2; break;
-                    case "titlecss": titleCSS = " style='" + s2 + "'";	break;
+                    case "titlecss": titleCSS = " style='" + System.Web.HttpUtility.HtmlAttributeEncode(s2) + "'";	break;
                     case "headercss": headerCSS = s2; break;
                     case "checkfileaccess": checkFileAccess = (s2 == "1"); break;
                     case "throttle": throttling = (s2 == "0"); break;
@@ -204,7 +204,7 @@ namespace SeltaNia
                     case "comments": showComments = (s2 == "1"); break;
                     case "rootfilesonly": rootFilesOnly = (s2 == "1"); break;
                     case "cachetype": cacheByUser = (s2 == "1"); break;
-                    case "noresults": noPosts = s2; break;
+                    case "noresults": noPosts = isTile ? System.Web.HttpUtility.HtmlEncode(s2) : s2; break;
                     case "caml": CustomCaml = s2; break;
                     case "folder": folderContentType = s2; break;
                     case "fabricicons": fabricIcons = (s2 == "1"); break;
@@ -223,8 +223,8 @@ namespace SeltaNia
                     case "email":
                         string[] s4 = s2.Split(';');
                         mailDocument = s4[0];
-                        mailFrom = s4[1];
-                        mailTo = s4[2];
+                        if (s4.Length > 1) mailFrom = s4[1];
+                        if (s4.Length > 2) mailTo = s4[2];
                         if (mailTo == "{filter}" && !string.IsNullOrEmpty(myConnField)) mailTo = myConnField;
                         if (s4.Length > 3) mailSubj = s4[3];
                         if (s4.Length > 4) mailBody = s4[4];
@@ -454,6 +454,10 @@ namespace SeltaNia
                 hasIncludes = !string.IsNullOrEmpty(includeSites);
                 if (hasIncludes)
                 {
+                    if (includeSites == "{site}") // mapping of {site} for site level web parts
+                    {
+                        includeSites = includeSites.Replace("{site}", SPContext.Current.Web.ServerRelativeUrl.Substring(1));
+                    }
                     bool isGUID = false;
                     if (includeSites.StartsWith("http"))
                     {   // URL, not a GUID
@@ -488,10 +492,6 @@ namespace SeltaNia
                 }
                 else
                 {
-                    if (includeSites == "{site}") // mapping of {site} for site level web parts
-                    {
-                        includeSites = includeSites.Replace("{site}", SPContext.Current.Web.ServerRelativeUrl.Substring(1));
-                    }
                     listQuery = "<Lists " + listFilter + maxNbrOfLists + "/>";
                 }
                 if (trace) dmp += "<li>QueryLists=" + listQuery.Replace("<", "[").Replace(">", "]");
@@ -551,6 +551,7 @@ namespace SeltaNia
                                 propertyFilter = propertyFilter.Replace("[" + dateColumn + "]", dc);
                                 query.ViewFields += "<FieldRef Name='" + dc + "'" + dateFormat + " />";
                             }
+                            else p = -1; // no closing bracket: nothing more to replace
                         }
                     } while (p >= 0);
                 }
@@ -565,7 +566,7 @@ namespace SeltaNia
                     {
                         int p = category.IndexOf("=");
                         _CatValue = category.Substring(p + 1);
-                        Category = category.Substring(0, p);
+                        Category = System.Security.SecurityElement.Escape(category.Substring(0, p));
                     }
                     query.ViewFields += "<FieldRef Name=\"" + Category + "\"/>";
                 }
@@ -632,7 +633,9 @@ namespace SeltaNia
                 if (trace) dmp += "<li>ViewFields=" + query.ViewFields.Replace("<", "¬[").Replace(">", "]").Replace("¬", "<br>");
 
                 viewCaml += "<Where>";
-                if (!string.IsNullOrEmpty(category) || !string.IsNullOrEmpty(tabColumn))
+                if (!string.IsNullOrEmpty(category))
+                    viewCaml += "<And>";
+                if (!string.IsNullOrEmpty(tabColumn))
                     viewCaml += "<And>";
 
                 string excludedTypes = System.Configuration.ConfigurationSettings.AppSettings["AEDR_ExcludeContentTypes"];
@@ -654,6 +657,7 @@ namespace SeltaNia
                     if (catFilter.Length > 1) viewCaml += "<" + op + ">";
                     for (int i = 0; i < catFilter.Length; i++)
                     {
+                        catFilter[i] = System.Security.SecurityElement.Escape(catFilter[i]);
                         if (catFilter[i].StartsWith("!"))
                             viewCaml += "<Neq><FieldRef Name='" + Category + "' /><Value Type='Text'>" + catFilter[i].Substring(1) + "</Value></Neq>";
                         else

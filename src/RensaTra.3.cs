@@ -90,9 +90,27 @@ namespace SeltaNia {
     string headerText = _Header;
     string footerText = _Footer;
     if (isTile) {
-      headerText = System.Web.HttpContext.Current.Request.QueryString["header"];
-      footerText = System.Web.HttpContext.Current.Request.QueryString["footer"];
+      headerText = HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["header"]);
+      footerText = HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["footer"]);
     }
+    // add the collapse/expand javascript functionality, also to HTML served from the cache
+    if (collapseGroups) {
+      writer.Write("<script type='text/javascript'>");
+      writer.Write("function AEDRtoggle(elem,rowid,iconid) {");
+      writer.Write("  elem.classList.toggle('AEcollapsed');");
+      writer.Write("  document.getElementById(iconid).classList.toggle('AEexpand');");
+      writer.Write("  var acc=document.getElementsByClassName(rowid);");
+      writer.Write("  for (i=0; i<acc.length; i++) {");
+      writer.Write("    acc[i].classList.toggle('AEhidden');");
+      writer.Write("  }");
+      writer.Write("}");
+      writer.Write("</script>");
+
+      cssStyle += " .AEDRrow {display:table-row !important} .AEhidden {display:none !important} .AEDRgroup {cursor:pointer} " +
+        ".AEcollapseIcon {background-image:url('/_layouts/images/TPMin2.gif');width:11px;height:11px;margin-right:5px;float:left} " +
+        ".AEexpand {background-image:url('/_layouts/images/TPMax2.gif')}";
+    }
+
     //******** Read and check HTML Cache **********
     if (activeHtmlCache) {
       lit = (string)System.Web.HttpContext.Current.Cache[htmlCacheKey];
@@ -244,7 +262,7 @@ namespace SeltaNia {
 
         } else {
           lit += "<a class=AEDRUpload href='" + uploadParentWebUrl + "/_layouts/Upload.aspx?List={" +
-              uploadListID + "}&RootFolder=" + lib  + "&Source=" + System.Web.HttpContext.Current.Request.Url.PathAndQuery + "'>" + upload + "</a>";
+              uploadListID + "}&RootFolder=" + lib  + "&Source=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.Url.PathAndQuery) + "'>" + upload + "</a>";
         }
       }
 
@@ -264,24 +282,6 @@ namespace SeltaNia {
       }
     }
     writer.Write(lit);
-
-    // finally add the collapse/expand javascript functionality
-    if (collapseGroups) {
-      writer.Write("<script type='text/javascript'>");
-      writer.Write("function AEDRtoggle(elem,rowid,iconid) {");
-      writer.Write("  elem.classList.toggle('AEcollapsed');");
-      writer.Write("  document.getElementById(iconid).classList.toggle('AEexpand');");
-      writer.Write("  var acc=document.getElementsByClassName(rowid);");
-      writer.Write("  for (i=0; i<acc.length; i++) {");
-      writer.Write("    acc[i].classList.toggle('AEhidden');");
-      writer.Write("  }");
-      writer.Write("}");
-      writer.Write("</script>");
-
-      cssStyle += " .AEDRrow {display:table-row !important} .AEhidden {display:none !important} .AEDRgroup {cursor:pointer} " +
-        ".AEcollapseIcon {background-image:url('/_layouts/images/TPMin2.gif');width:11px;height:11px;margin-right:5px;float:left} " +
-        ".AEexpand {background-image:url('/_layouts/images/TPMax2.gif')}";
-    }
 
     //******** Responsive IFRAME support *******
     if (isSPFx) {

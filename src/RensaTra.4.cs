@@ -56,6 +56,7 @@ namespace SeltaNia
         using (SPWeb web = source.mySite.OpenWeb())
         {
             string lCacheID = "AEDocs" + settings.part.ID + siteColl;
+            if (source.user != null) { lCacheID += "_" + source.user.ID; }
             if (settings.part.isSPFx)
             {
                 lCacheID += HttpContext.Current.Request.QueryString["ifr"];
@@ -92,7 +93,7 @@ namespace SeltaNia
                     myData = web.GetSiteData(source.query);
                     if (lDuration > 0)
                     {
-                        HttpContext.Current.Cache.Insert(lCacheID, myData, null,
+                        HttpContext.Current.Cache.Insert(lCacheID, myData.Copy(), null,
                             System.DateTime.Now.AddMinutes(lDuration),
                             System.TimeSpan.Zero);
                         if (settings.part.trace) { settings.part.dmp += "<br>Data added to cache.."; }
@@ -101,7 +102,7 @@ namespace SeltaNia
                 else
                 {
                     if (settings.part.trace) { settings.part.dmp += "<br>fetching Data from cache  using " + lCacheID; }
-                    myData = (DataTable)HttpContext.Current.Cache[lCacheID];
+                    myData = ((DataTable)HttpContext.Current.Cache[lCacheID]).Copy();
                 }
                 if (settings.part.trace) { settings.part.dmp += "<li>Items returned=" + myData.Rows.Count; }
                 if (settings.part.aeTrace < 103) { return; }
@@ -569,7 +570,7 @@ namespace SeltaNia
                     string now = " " + DateTime.Now.Hour + ":" + DateTime.Now.Minute + ":" + DateTime.Now.Second; 
                     result = result.Replace("{today}", "#" + today +"#");
                     result = result.Replace("{now}", "#" + today + now + "#");
-                    result = result.Replace("{filter}", settings.part.myConnField);
+                    result = result.Replace("{filter}", settings.part.myConnField.Replace("'", "''"));
 
                     // date filter
                     DateTime myDate;
@@ -618,7 +619,7 @@ namespace SeltaNia
                         if (source.user != null)
                         {
                             result = result.Replace("{username}", source.user.Name.Replace("'", "''"));
-                            result = result.Replace("{uid}", source.user.LoginName);
+                            result = result.Replace("{uid}", source.user.LoginName.Replace("'", "''"));
                         }
                     }
                     catch (Exception userinf) { if (settings.part.trace) { settings.part.dmp += "User Info Error: " + userinf.Message; } }
@@ -647,7 +648,7 @@ namespace SeltaNia
                                         }
                                     }
                                     if (settings.part.trace) { settings.part.dmp += "="+val; }
-                                    result = result.Replace("{filter" + (ifp + 1).ToString() + "}", val);
+                                    result = result.Replace("{filter" + (ifp + 1).ToString() + "}", val.Replace("'", "''"));
                                 }
 
                                 ifp++;
@@ -680,6 +681,7 @@ namespace SeltaNia
 
                 if (!string.IsNullOrEmpty(myFilter))
                 {
+                    step = 36;
                     source.dataView.RowFilter = myFilter;
                 }
 
@@ -700,6 +702,7 @@ namespace SeltaNia
                     settings.part.lit += "<br>GetSiteData Query Error:" + exc.Message;
                     return;
                 }
+                if (step == 36) { settings.part.lit += "<br>Filter Expression Error: " + SPHttpUtility.HtmlEncode(exc.Message); return; }
             }
 
             string curSite = "";
@@ -1147,7 +1150,7 @@ namespace SeltaNia
                         int cpos = docName.IndexOf(",");
                         if (cpos > 0)
                         {
-                            url = docName.Substring(0, cpos);
+                            url = docName.Substring(0, cpos).Replace("'", "%27");
                             docName = docName.Substring(cpos + 2);
                         }
                         docName = "<a class=AEDRlink href='" + url + "' target=_blank " + settings.titleCSS + ">" + SPHttpUtility.HtmlEncode(docName) + "</a>";
@@ -1340,24 +1343,24 @@ namespace SeltaNia
                             {
                                if (siteColl == "current")
                                {
-                               SPSite elevatedSite = new SPSite(myUrl);
-                               SPWeb  elevatedWeb  = elevatedSite.OpenWeb();
+                               using (SPSite elevatedSite = new SPSite(myUrl))
+                               using (SPWeb  elevatedWeb  = elevatedSite.OpenWeb())
+                               {
                                SPList users = elevatedWeb.SiteUserInfoList;
                                SPListItem resultItem = users.Items.GetItemById(userID);
                                picURLTable = (string)resultItem["Picture"];
                                Mail = (string)resultItem["EMail"];
-                               
-                               elevatedWeb.Dispose();
-                               elevatedSite.Dispose();
+                               }
                                }
                                else
                                {
-                               SPWeb elevatedWeb = source.mySite.OpenWeb();
+                               using (SPWeb elevatedWeb = source.mySite.OpenWeb())
+                               {
                                SPList users = elevatedWeb.SiteUserInfoList; 
                                SPListItem resultItem = users.Items.GetItemById(userID);
                                picURLTable = (string)resultItem["Picture"];
                                Mail = (string)resultItem["EMail"];
-                               elevatedWeb.Dispose();                              
+                               }
                                }
                             });
 
@@ -1751,7 +1754,7 @@ namespace SeltaNia
                     if (!string.IsNullOrEmpty(settings.part.extraColumn))
                     {
                     if (footer1 != "") { footer1 = footer1 + " | "; }
-                    footer7 = dataRowView[settings.part.extraColumn].ToString();
+                    footer7 = SPHttpUtility.HtmlEncode(dataRowView[settings.part.extraColumn].ToString());
 
                     if (settings.part.trace) { settings.part.dmp += "<br>" + settings.part.extraColumn + "=" + footer7; }
                     if (!string.IsNullOrEmpty(footer7))
@@ -1778,7 +1781,12 @@ namespace SeltaNia
                             }
                             else
                             {
-                                footer7 = string.Format("{0:" + settings.extraColumnFormat + "}", footer7);
+                                object value = footer7;
+                                decimal number;
+                                DateTime date;
+                                if (decimal.TryParse(footer7, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
+                                else if (DateTime.TryParse(footer7, out date)) { value = date; }
+                                footer7 = string.Format("{0:" + settings.extraColumnFormat + "}", value);
                             }
                             footer7 = footer7 + " " + settings.extraColumnPostfix;
                         }
@@ -1814,10 +1822,13 @@ namespace SeltaNia
                             }
                             else
                             {
-                                footer8 = string.Format("{0:" + settings.extraColumnFormat2 + "}", footer8);
+                                object value = footer8;
+                                decimal number;
+                                if (decimal.TryParse(footer8, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
+                                footer8 = string.Format("{0:" + settings.extraColumnFormat2 + "}", value);
                             }
                         }    
-                        footer1 = footer1 + footer8;                      
+                        footer1 = footer1 + SPHttpUtility.HtmlEncode(footer8);
 
                     } // may be null
 
@@ -1983,7 +1994,7 @@ namespace SeltaNia
 
                         // extra column support
                         newItemLayout = newItemLayout.Replace("{extra}", footer7);    
-                        newItemLayout = newItemLayout.Replace("{extra2}", footer8);    
+                        newItemLayout = newItemLayout.Replace("{extra2}", SPHttpUtility.HtmlEncode(footer8));    
 
                         // file type color support
                         if (newItemLayout.Contains("{filetypecolor}"))

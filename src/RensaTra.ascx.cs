@@ -107,7 +107,7 @@ namespace SeltaNia
 
             if (!string.IsNullOrEmpty(searchFilterSetting))
             {
-                string agent = HttpContext.Current.Request.UserAgent.ToLower();
+                string agent = (HttpContext.Current.Request.UserAgent ?? "").ToLower();
                 string ua = HttpContext.Current.Request.QueryString["useragent"];
                 if (!string.IsNullOrEmpty(ua))
                     agent = ua;
@@ -228,6 +228,13 @@ namespace SeltaNia
                         int equ = field.IndexOf("=");
                         preset = field.Substring(equ + 1);
                         field = field.Substring(0, equ);
+                        // an operator before the preset's "=", as in "Date>=5", is the field's operator
+                        if (field.EndsWith(">") || field.EndsWith("<"))
+                        {
+                            sCompar[f] = field.Substring(field.Length - 1);
+                            field = field.Substring(0, field.Length - 1);
+                            compar = " " + sCompar[f];
+                        }
                         // replace preset tokens
                         if (preset.Contains("{uid}"))
                         {
@@ -303,8 +310,8 @@ namespace SeltaNia
                             preset = preset.Replace("{day}", DateTime.Today.Day.ToString());
                         }
                     }
-                    else if (field.StartsWith("@") && (HttpContext.Current.Request.QueryString[field.Substring(1)] != null))
-                        preset = HttpContext.Current.Request.QueryString[field.Substring(1)];
+                    else if (field.TrimStart('+').StartsWith("@") && (HttpContext.Current.Request.QueryString[field.TrimStart('+').Substring(1)] != null))
+                        preset = HttpContext.Current.Request.QueryString[field.TrimStart('+').Substring(1)];
 
                     sOperat[f] = "AND";
                     // A leading "+" joins this filter with OR instead of AND. It is checked after

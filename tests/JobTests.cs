@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SeltaNia.Tests
@@ -23,6 +24,7 @@ namespace SeltaNia.Tests
             Assert.Contains("first doc", html);
             Assert.Contains("Latest", html);
             Assert.Contains("5 of 0 at /size.aspx", html);
+            Assert.Contains("Q&amp;A &lt;draft&gt; | Q&amp;A &lt;draft&gt;", site.Get(site.Page("extra.aspx", Wide + "Options='extracolumn=Note|extracolumn2=Note'")));
             Assert.Contains("No documents found.", site.Get(site.Page("none.aspx", "Category='Nothing'")));
             Assert.Contains("Nothing here", site.Get(site.Page("none2.aspx", "Category='Nothing' Options='noresults=Nothing here'")));
         }
@@ -92,6 +94,8 @@ namespace SeltaNia.Tests
             Assert.Equal(new[] { "Gamma" }, TestSite.Titles(site.Post(url, first, "search$AEDRsearchtbox0", "amm", "search$AEDRFilterButton", " Go ")));
             Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(site.Post(url, first, "search$AEDRsearchcombo1", "Blue", "search$AEDRFilterButton", " Go ")));
             Assert.Contains("value=\"ann\"", site.Get(site.Page("uid.aspx", "SearchFilter='Me|Title={uid}'")));
+            Assert.Equal(new[] { "Alpha", "Beta" }, TestSite.Titles(site.Get(site.Page("since.aspx", Wide + "SearchFilter='Created>={today-4}'"))));
+            Assert.Equal(new[] { "Delta.txt" }, TestSite.Titles(site.Get(site.Page("tabs.aspx", Wide + "Category='!Red' SearchFilter='*Flag=1,0'"))));
         }
 
         [Fact]
@@ -104,6 +108,14 @@ namespace SeltaNia.Tests
             Assert.Equal(new[] { "Photo" }, TestSite.Titles(site.Get(site.Page("pics.aspx", Wide + "ListType='Picture'"))));
             Assert.Equal(new[] { "Alpha", "Beta", "Delta.txt", "Epsilon", "Gamma" }, TestSite.Titles(site.Get(site.Page("byname.aspx", Wide + "Options='sortby=Name'"))).ToArray());
             Assert.Equal(new[] { "Beta", "Delta.txt" }, TestSite.Titles(site.Get(site.Page("sub/subonly.aspx", Wide + "SubsitesOnly='true'"))));
+            Assert.Equal(new[] { "Beta", "Delta.txt" }, TestSite.Titles(site.Get(site.Page("sub/site.aspx", Wide + "IncludeSites='{site}'"))));
+            Task<string> unclosed = Task.Run(() => site.Get(site.Page("bracket.aspx", Wide + "PropertyFilter=\"[Category] = 'Blue' OR Title = 'Plan [draft'\"")));
+            Assert.True(unclosed.Wait(TimeSpan.FromSeconds(60)), "The property filter did not finish.");
+            Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(unclosed.Result));
+            string missing = site.Get(site.Page("missing.aspx", Wide + "PropertyFilter=\"Colour = 'Red'\""));
+            Assert.Empty(TestSite.Titles(missing));
+            Assert.Contains("Filter Expression Error: Cannot find column [Colour].", missing);
+            Assert.Contains("<a class=AEDRlink href='http://shop.test/men%27s' target=_blank >Men&#39;s wear</a>", site.Get(site.Page("links103.aspx", "SiteName='current/103'")));
         }
 
         [Fact]
@@ -112,6 +124,9 @@ namespace SeltaNia.Tests
             string url = site.Page("conn.aspx", Wide + "PropertyFilter=\"[Category] = '{filter}'\"");
             Assert.Contains("No documents found.", site.Get(url));
             Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(site.Get(url + "?filter=Blue")));
+            string quoted = site.Get(url + "?filter=Bob's");
+            Assert.Empty(TestSite.Titles(quoted));
+            Assert.DoesNotContain("Filter Expression Error", quoted);
             Assert.Equal(new[] { "Alpha", "Epsilon" }, TestSite.Titles(site.Get(site.Page("conn2.aspx", Wide + "PropertyFilter=\"[Category] = '{filter2}'\"") + "?filter2=Red")));
             Assert.Single(TestSite.Titles(site.Get(site.Page("conncount.aspx", "NbrItems='-5' NbrItemsPerSite='20'") + "?filter=1")));
         }
@@ -134,10 +149,22 @@ namespace SeltaNia.Tests
             string html = site.Page("htmlcache.aspx", "Options='htmlcache=5'");
             site.Get(html);
             Assert.Contains("HTML fetched from cache", site.Get(html + "?AEtrace=1"));
+            string collapse = site.Page("collapse.aspx", "GroupBySites='true' Options='htmlcache=5|collapsegroups=1'");
+            site.Get(collapse);
+            string cachedGroups = site.Get(collapse + "?AEtrace=1");
+            Assert.Contains("HTML fetched from cache", cachedGroups);
+            Assert.Contains("function AEDRtoggle", cachedGroups);
+            Assert.Contains(".AEhidden {display:none !important}", cachedGroups);
             string perUser = site.Page("usercache.aspx", "Options='htmlcache=5|cachetype=1'");
             site.Get(perUser);
+            string mine = site.Page("mine.aspx", "CacheDuration='5' Options='caml=<Where><Eq><FieldRef Name=\"Author\" /><Value Type=\"User\">{username}</Value></Eq></Where>'");
+            site.Get(mine);
             site.Content(TestSite.DefaultContent.Replace("currentUser='1'", "currentUser='2'"));
-            try { Assert.DoesNotContain("HTML fetched from cache", site.Get(perUser + "?AEtrace=1")); }
+            try
+            {
+                Assert.DoesNotContain("HTML fetched from cache", site.Get(perUser + "?AEtrace=1"));
+                Assert.Equal(new[] { "Gamma", "Beta" }, TestSite.Titles(site.Get(mine)));
+            }
             finally { site.Content(TestSite.DefaultContent); }
         }
 
@@ -163,6 +190,11 @@ namespace SeltaNia.Tests
             Assert.Single(TestSite.Titles(tile));
             Assert.Contains("Evaluation Version</font></a><br>", tile);
             Assert.Contains("EndOfTile", tile);
+            string tileUrl = site.Page("tile2.aspx", "");
+            Assert.Contains("Top &lt;10&gt;", site.Get(tileUrl + "?wp=1&count=1&header=Top%20%3C10%3E"));
+            Assert.Contains("None &lt;1&gt;", site.Get(tileUrl + "?wp=1&category=Nothing&options=noresults=None%20%3C1%3E"));
+            Assert.Contains("style='font-family:&#39;Segoe UI&#39;'>", site.Get(tileUrl + "?wp=1&count=1&options=titlecss=font-family:'Segoe%20UI'"));
+            Assert.Equal(new[] { "Delta.txt" }, TestSite.Titles(site.Get(tileUrl + "?wp=1&category=Note=%25Q%26A")));
             Assert.Contains("getElementById('AEIF_frame1')", site.Get(site.Page("ifr.aspx", "") + "?ifr=frame1"));
             Assert.Empty(TestSite.Titles(site.Get(site.Page("off.aspx", "Title='Docs/disabled'"))));
             Assert.Contains("<b>PRERENDER</b>", site.Get(site.Page("trace.aspx", "Options='trace=1'")));

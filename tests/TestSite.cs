@@ -38,7 +38,7 @@ namespace SeltaNia.Tests
             Host = AppHost.Create(Folder);
         }
 
-        // Two webs of the root site collection, three libraries, a second site collection, the comments list.
+        // Two webs of the root site collection, three libraries, a links list, a second site collection, the comments list.
         public static string DefaultContent
         {
             get
@@ -66,7 +66,10 @@ namespace SeltaNia.Tests
     <web id='{00000000-0000-0000-0000-00000000000B}' url='/sub' title='Sub' logo=''>
       <list id='{00000000-0000-0000-0000-000000000003}' title='Sub Docs' template='101' folder='Sub Docs'>
         <item ID='1' file='Beta.pptx' Title='Beta' Author='2' Created='" + Day(3) + @"' Modified='" + Day(3) + @"' FileSizeDisplay='3000000' Category='Blue' Flag='0' />
-        <item ID='2' file='Delta.txt' Title='' Author='1' Created='" + Day(7) + @"' Modified='" + Day(7) + @"' Category='Green' Flag='1' />
+        <item ID='2' file='Delta.txt' Title='' Author='1' Created='" + Day(7) + @"' Modified='" + Day(7) + @"' Category='Green' Flag='1' Note='Q&amp;A &lt;draft&gt;' />
+      </list>
+      <list id='{00000000-0000-0000-0000-000000000103}' title='Links' template='103' folder='Lists/Links'>
+        <item ID='1' Title='Shop' URL='http://shop.test/men&apos;s, Men&apos;s wear' Author='1' Created='" + Day(6) + @"' Modified='" + Day(6) + @"' />
       </list>
     </web>
   </site>
