@@ -99,7 +99,7 @@ namespace SeltaNia.Tests
         }
 
         [Fact]
-        public void FiltersByCategoryPropertySitesAndListType()
+        public async Task FiltersByCategoryPropertySitesAndListType()
         {
             Assert.Equal(new[] { "Alpha", "Epsilon" }, TestSite.Titles(site.Get(site.Page("cat.aspx", Wide + "Category='Red'"))));
             Assert.Equal(new[] { "Beta", "Delta.txt" }, TestSite.Titles(site.Get(site.Page("include.aspx", Wide + "IncludeSites='sub'"))));
@@ -110,8 +110,8 @@ namespace SeltaNia.Tests
             Assert.Equal(new[] { "Beta", "Delta.txt" }, TestSite.Titles(site.Get(site.Page("sub/subonly.aspx", Wide + "SubsitesOnly='true'"))));
             Assert.Equal(new[] { "Beta", "Delta.txt" }, TestSite.Titles(site.Get(site.Page("sub/site.aspx", Wide + "IncludeSites='{site}'"))));
             Task<string> unclosed = Task.Run(() => site.Get(site.Page("bracket.aspx", Wide + "PropertyFilter=\"[Category] = 'Blue' OR Title = 'Plan [draft'\"")));
-            Assert.True(unclosed.Wait(TimeSpan.FromSeconds(60)), "The property filter did not finish.");
-            Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(unclosed.Result));
+            Assert.True(await Task.WhenAny(unclosed, Task.Delay(TimeSpan.FromSeconds(60))) == unclosed, "The property filter did not finish.");
+            Assert.Equal(new[] { "Beta", "Gamma" }, TestSite.Titles(await unclosed));
             string missing = site.Get(site.Page("missing.aspx", Wide + "PropertyFilter=\"Colour = 'Red'\""));
             Assert.Empty(TestSite.Titles(missing));
             Assert.Contains("Filter Expression Error: Cannot find column [Colour].", missing);
