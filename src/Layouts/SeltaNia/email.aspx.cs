@@ -9,7 +9,7 @@ using Microsoft.SharePoint.Utilities;
 namespace SeltaNia
 {
     /// <summary>
-    /// The send page that the e-mail link of each document opens (RensaTra.4.cs, "email document link"):
+    /// The send page that the e-mail link of each document opens (RensaTra.SiteDataRollup.cs, "email document link"):
     /// To, Subject and Body come from the link, Send mails the body followed by the document's URL.
     /// </summary>
     public class EmailPage : Page

@@ -8,7 +8,7 @@ namespace SeltaNia
 {
     /// <summary>
     /// The print view that the print link of the web part opens: the documents that the part listed, which
-    /// it keeps in the cache for 24 hours under the key that the link hands on (RensaTra.3.cs, "PRINT").
+    /// it keeps in the cache for 24 hours under the key that the link hands on (RensaTra.Render.cs, "PRINT").
     /// </summary>
     public class PrintPage : Page
     {
