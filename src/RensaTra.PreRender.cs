@@ -717,7 +717,7 @@ namespace SeltaNia
 
                 // *** PROCESS WEBS MATCHING SUBSITE FILTER ***
                 Sites = new ArrayList();
-                Libra = new ArrayList();
+                Libraries = new ArrayList();
                 topline = "";
                 string excludeLibraries = _ExcludeLibraries;
                 if (isTile && System.Web.HttpContext.Current.Request.QueryString["exclude"] != null) excludeLibraries = System.Web.HttpContext.Current.Request.QueryString["exclude"];

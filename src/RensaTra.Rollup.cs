@@ -74,7 +74,7 @@ namespace SeltaNia
         private string picColumn;
         private string dateField;
         private ArrayList Sites;
-        private ArrayList Libra;
+        private ArrayList Libraries;
         private string topline;
         private string thumbSize;
         private DataView dataView;

@@ -507,12 +507,12 @@ namespace SeltaNia
                             {
                                 if (!string.IsNullOrEmpty(dataRowView["CheckoutUser"].ToString()))
                                 {
-                                    string uuser = dataRowView["CheckoutUser"].ToString();
-                                    if (settings.part.trace) { settings.part.dmp += "<br>- " + uuser; }
-                                    int sepPos = uuser.IndexOf(";");
+                                    string checkoutUser = dataRowView["CheckoutUser"].ToString();
+                                    if (settings.part.trace) { settings.part.dmp += "<br>- " + checkoutUser; }
+                                    int sepPos = checkoutUser.IndexOf(";");
                                     if (sepPos > 0)
                                     {
-                                        dataRowView["CheckoutUser"] = uuser.Substring(sepPos + 2);
+                                        dataRowView["CheckoutUser"] = checkoutUser.Substring(sepPos + 2);
                                     }
                                 }
                             }
@@ -729,8 +729,8 @@ namespace SeltaNia
             if (!string.IsNullOrEmpty(ctypeCol))
             {
                 if (settings.part.trace) { settings.part.dmp += "<li>next item..."; }
-                string uid = dataRowView["ListId"].ToString();
-                if (settings.part.trace) { settings.part.dmp += "<br>ListId=" + uid; }
+                string listId = dataRowView["ListId"].ToString();
+                if (settings.part.trace) { settings.part.dmp += "<br>ListId=" + listId; }
                 string ctype = ctypeCol;
                 if (settings.part.trace) { settings.part.dmp += "<br>ContentType=" + ctype; }
 
@@ -808,9 +808,9 @@ namespace SeltaNia
                     if (!skipcitem && source.nbrItemsPerLibrary > 0)
                     {
                         int sitecount = 0;
-                        for (int s = 0; s < source.Libra.Count; s++)
+                        for (int s = 0; s < source.Libraries.Count; s++)
                         {
-                            if (tList.ParentWebUrl + "/" + tList.Title == (string)source.Libra[s]) 
+                            if (tList.ParentWebUrl + "/" + tList.Title == (string)source.Libraries[s]) 
                             { 
                             sitecount++; 
                             if (sitecount >= source.nbrItemsPerLibrary)
@@ -1005,7 +1005,7 @@ namespace SeltaNia
 
                     // remember urls to obtain minimum list access:
                     source.Sites.Add(tList.ParentWebUrl);
-                    source.Libra.Add(tList.ParentWebUrl + "/" + tList.Title);
+                    source.Libraries.Add(tList.ParentWebUrl + "/" + tList.Title);
                     if (!string.IsNullOrEmpty(settings.part.upload) && tList.DoesUserHavePermissions(SPBasePermissions.AddListItems))
                     { 
                     // now we track the last visited library and web, for a possibly last selected uploader:
@@ -1040,11 +1040,11 @@ namespace SeltaNia
                     }
 
                     // docs only: build path:
-                    string fulldpath = "";
+                    string folderPath = "";
                     int slashPos = relURL.LastIndexOf("/");
                     if (slashPos > 0)
                     {
-                         fulldpath = relURL.Substring(0, slashPos);
+                         folderPath = relURL.Substring(0, slashPos);
                     }
 
                     string docName = dataRowView[source.docTitle].ToString();
@@ -1121,19 +1121,19 @@ namespace SeltaNia
 
                         string rootFolderUrl = tList.RootFolder.Url;
                         if (settings.part.trace) { settings.part.dmp += "<br>Root Folder=" + rootFolderUrl; }
-                        if (settings.part.trace) { settings.part.dmp += "<br>Library=" + fulldpath; }
-                        int rootPos = fulldpath.LastIndexOf(rootFolderUrl + "/");
+                        if (settings.part.trace) { settings.part.dmp += "<br>Library=" + folderPath; }
+                        int rootPos = folderPath.LastIndexOf(rootFolderUrl + "/");
                         // item not at root level, path is adjusted
                         string subPath = "";
                         if (rootPos > 0)
                         {
-                            subPath = fulldpath.Substring(rootPos + rootFolderUrl.Length);
+                            subPath = folderPath.Substring(rootPos + rootFolderUrl.Length);
                         }
-                        fulldpath = siteURL + "/" + rootFolderUrl + subPath;
+                        folderPath = siteURL + "/" + rootFolderUrl + subPath;
                     }
                     else 
                     { 
-                    fulldpath = "/" + fulldpath;
+                    folderPath = "/" + folderPath;
                     }
 
                     string lurl = relURL.ToLower();
@@ -1273,14 +1273,14 @@ namespace SeltaNia
                         descrText = descrText.Replace("  ", "");
                         int p1 = descrText.IndexOf("false,");
                         if (p1 >= 0) { descrText = descrText.Substring(0, p1); }
-                        string[] fisks = descrText.Split(' ');
+                        string[] descrWords = descrText.Split(' ');
                         // cut off the text if it is too long
-                        if (fisks.Length > descChars)
+                        if (descrWords.Length > descChars)
                         {
                             descrText = "";
                             for (int iw = 0; iw < descChars; iw++)
                             {
-                                descrText += fisks[iw];
+                                descrText += descrWords[iw];
                                 if (iw < descChars - 1) { descrText += " "; }
                             }
                             descrText += "...";
@@ -1535,8 +1535,8 @@ namespace SeltaNia
                             // we only allow picture formats...
                             if (settings.part.picExt.Contains(relURL.Substring(relURL.Length - 4).ToLower()))
                             {
-                                string tdql1 = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + url + "', title:'" + SPHttpUtility.HtmlEncode(SPHttpUtility.EcmaScriptStringLiteralEncode(localname)) + "'})}tdql1();\" href='#' title='open picture..'>";
-                                picTag = tdql1 + "<img class=AEDRimage style='margin-top:3px;padding:2px;" + settings.pictureStyle + "' width=" + source.thumbSize + " src='" + url + "'></a>";
+                                string previewLink = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + url + "', title:'" + SPHttpUtility.HtmlEncode(SPHttpUtility.EcmaScriptStringLiteralEncode(localname)) + "'})}tdql1();\" href='#' title='open picture..'>";
+                                picTag = previewLink + "<img class=AEDRimage style='margin-top:3px;padding:2px;" + settings.pictureStyle + "' width=" + source.thumbSize + " src='" + url + "'></a>";
                             }
                             if (!settings.part.groupBy)
                             {
@@ -1604,25 +1604,25 @@ namespace SeltaNia
                     } // author picture
 
                     // second element in footer
-                    string footer1 = "";
+                    string footer = "";
                     if (settings.part.groupBy && picTag != "")
                     {
-                        footer1 = footer1 + picTag + "&nbsp;";
+                        footer = footer + picTag + "&nbsp;";
                     }
 
                     // one or the other for icon
                     string fileImg = "";
-                    string rurl = lurl.Substring(lurl.LastIndexOf(".") + 1);
+                    string fileType = lurl.Substring(lurl.LastIndexOf(".") + 1);
 
                     // Fabric icons (FileIcon only):
                     if (settings.part.showFileIcon)
                     {
                         if (settings.fabricIcons)
                         {
-                          if (settings.part.picExt.Contains(rurl)) { rurl = "photo"; }
-                          else if (rurl == "mp4") { rurl = "video"; }
-                          else if (! settings.part.offExt.Contains(rurl)) { rurl = "genericfile"; }
-                          fileImg = "<img style='width:24px;height:24px' src='https://spoprod-a.akamaihd.net/files/fabric/assets/item-types-fluent/24/" + rurl + ".svg?refresh1'>";
+                          if (settings.part.picExt.Contains(fileType)) { fileType = "photo"; }
+                          else if (fileType == "mp4") { fileType = "video"; }
+                          else if (! settings.part.offExt.Contains(fileType)) { fileType = "genericfile"; }
+                          fileImg = "<img style='width:24px;height:24px' src='https://spoprod-a.akamaihd.net/files/fabric/assets/item-types-fluent/24/" + fileType + ".svg?refresh1'>";
                         } // fabric fileicons
 
                         else   // classic fileicons:
@@ -1657,113 +1657,113 @@ namespace SeltaNia
                         // no fileicon for tiles in second line, and none either for table layouts
                         if (!settings.part.isTile || !settings.part.showFileIcon)
                         {
-                        footer1 = footer1 + fileImg;
+                        footer = footer + fileImg;
                         }
                         }
                     } // ..File Icons
 
                     // author with presence
-                    string footer2 = "";
+                    string presence = "";
                     if (source.showAuthor)
                     {
                         if (settings.part._ShowPresence)
                         {
-                        footer2 = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + Mail + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEDOCSR_pawn" + settings.part.count + "_" + Mail + "\" >&nbsp;</span>";
+                        presence = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + Mail + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEDOCSR_pawn" + settings.part.count + "_" + Mail + "\" >&nbsp;</span>";
 
                         if (settings.part.SPVersion >= 15) 
                         {
-                        footer2 = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + settings.part.count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='" + Mail + "' showofflinepawn='1'></span></a></span>";
+                        presence = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + settings.part.count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='" + Mail + "' showofflinepawn='1'></span></a></span>";
                         }
-                        footer1 = footer1 + footer2;
+                        footer = footer + presence;
                         }
 
-                        footer1 = footer1 + uname;
+                        footer = footer + uname;
                     }
 
-                    string footer3 = "";
+                    string siteText = "";
                     if (settings.part.showSiteName)
                     {
-                        if (footer1 != "")
+                        if (footer != "")
                         {
-                            footer1 = footer1 + " | ";
+                            footer = footer + " | ";
                         }
 
                         // Site Name
-                        string duri = tList.ParentWebUrl;
-                        if (siteColl != "current") { duri = siteURL; }
+                        string siteLinkUrl = tList.ParentWebUrl;
+                        if (siteColl != "current") { siteLinkUrl = siteURL; }
 
                         if (settings.part._SiteLibraryLinks)
                         {
-                            footer3 = "<a class=AEDRsublink href='" + duri + "' title='go to the Site..'" + settings.linkTarget + ">";
+                            siteText = "<a class=AEDRsublink href='" + siteLinkUrl + "' title='go to the Site..'" + settings.linkTarget + ">";
                         }
-                        footer3 = footer3 + tList.ParentWeb.Title;
+                        siteText = siteText + tList.ParentWeb.Title;
                         if (settings.part._SiteLibraryLinks)
                         {
-                            footer3 = footer3 + "</a>";
+                            siteText = siteText + "</a>";
                         }
-                        footer1 = footer1 + footer3;
+                        footer = footer + siteText;
                     }
 
-                    string footer4 = "";
+                    string listText = "";
                     if (settings.part.showListName)
                     {
-                        if (footer1 != "")
+                        if (footer != "")
                         {
-                            footer1 = footer1 + " | ";
+                            footer = footer + " | ";
                         }
                         if (settings.part._SiteLibraryLinks)
                         {
-                            footer4 = "<a class=AEDRsublink href='" + fulldpath + "' title='go to Document Library..'" + settings.linkTarget + ">";
+                            listText = "<a class=AEDRsublink href='" + folderPath + "' title='go to Document Library..'" + settings.linkTarget + ">";
                         }
-                        footer4 = footer4 + tList.Title;
+                        listText = listText + tList.Title;
                         if (settings.part._SiteLibraryLinks)
                         {
-                            footer4 = footer4 + "</a>";
+                            listText = listText + "</a>";
                         }
-                        footer1 = footer1 + footer4;
+                        footer = footer + listText;
                     }
 
-                    string footer5 = "";
+                    string dateText = "";
                     if (settings.part.showDate)
                     {
-                        if (footer1 != "")
+                        if (footer != "")
                         {
-                            footer1 = footer1 + " | ";
+                            footer = footer + " | ";
                         }
                         if (settings.part._ShowTimeDelta)
                         {
-                            footer5 = SPUtility.TimeDeltaAsString(modDate, DateTime.Now);
+                            dateText = SPUtility.TimeDeltaAsString(modDate, DateTime.Now);
                         }
                         else
                         {
-                            footer5 = modDate.ToShortDateString() + " " + modDate.ToShortTimeString();
+                            dateText = modDate.ToShortDateString() + " " + modDate.ToShortTimeString();
                         }
-                        footer1 = footer1 + footer5;
+                        footer = footer + dateText;
                     }
 
-                    string footer6 = "";
+                    string sizeText = "";
                     if (settings.part.showFileSize && dataRowView["FileSizeDisplay"].ToString().Length > 0)
                     {
-                        if (footer1 != "") { footer1 = footer1 + " | "; }
-                        footer6 = SPUtility.FormatSize(System.Convert.ToInt32(dataRowView["FileSizeDisplay"]));
-                        footer1 = footer1 + footer6;
+                        if (footer != "") { footer = footer + " | "; }
+                        sizeText = SPUtility.FormatSize(System.Convert.ToInt32(dataRowView["FileSizeDisplay"]));
+                        footer = footer + sizeText;
                     }
 
                     // additional (third) footer column
-                    string footer7 = "";
+                    string extraText = "";
                     if (!string.IsNullOrEmpty(settings.part.extraColumn))
                     {
-                    if (footer1 != "") { footer1 = footer1 + " | "; }
-                    footer7 = SPHttpUtility.HtmlEncode(dataRowView[settings.part.extraColumn].ToString());
+                    if (footer != "") { footer = footer + " | "; }
+                    extraText = SPHttpUtility.HtmlEncode(dataRowView[settings.part.extraColumn].ToString());
 
-                    if (settings.part.trace) { settings.part.dmp += "<br>" + settings.part.extraColumn + "=" + footer7; }
-                    if (!string.IsNullOrEmpty(footer7))
+                    if (settings.part.trace) { settings.part.dmp += "<br>" + settings.part.extraColumn + "=" + extraText; }
+                    if (!string.IsNullOrEmpty(extraText))
                     {
                         // clean lookup columns
-                        int inr = footer7.IndexOf(";#");
+                        int inr = extraText.IndexOf(";#");
                         if (inr > 0)
                         {
-                           footer7 = footer7.Substring(inr + 2);
+                           extraText = extraText.Substring(inr + 2);
                         }
 
                         // formatting
@@ -1771,27 +1771,27 @@ namespace SeltaNia
                         {
                             if (settings.extraColumnFormat == "integer")
                             {
-                                int p5 = footer7.IndexOf(".");
-                                if (p5 > 0) { footer7 = footer7.Substring(0, p5); }
+                                int p5 = extraText.IndexOf(".");
+                                if (p5 > 0) { extraText = extraText.Substring(0, p5); }
                             }
                             else if (settings.extraColumnFormat == "yesno")
                             {
-                                if (footer7 == "1") { footer7 = settings.boolYes; }
-                                else if (footer7 == "0") { footer7 = settings.boolNo; }
+                                if (extraText == "1") { extraText = settings.boolYes; }
+                                else if (extraText == "0") { extraText = settings.boolNo; }
                             }
                             else
                             {
-                                object value = footer7;
+                                object value = extraText;
                                 decimal number;
                                 DateTime date;
-                                if (decimal.TryParse(footer7, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
-                                else if (DateTime.TryParse(footer7, out date)) { value = date; }
-                                footer7 = string.Format("{0:" + settings.extraColumnFormat + "}", value);
+                                if (decimal.TryParse(extraText, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
+                                else if (DateTime.TryParse(extraText, out date)) { value = date; }
+                                extraText = string.Format("{0:" + settings.extraColumnFormat + "}", value);
                             }
-                            footer7 = footer7 + " " + settings.extraColumnPostfix;
+                            extraText = extraText + " " + settings.extraColumnPostfix;
                         }
 
-                        footer1 = footer1 + footer7;
+                        footer = footer + extraText;
                     }
                     
 
@@ -1799,16 +1799,16 @@ namespace SeltaNia
                     
 
                     // footer column two - done for table layouts and grouping mode
-                    string footer8 = "";
+                    string extraText2 = "";
                     if (!string.IsNullOrEmpty(settings.part.extraColumn2))
                     {
-                    if (footer1 != "") { footer1 = footer1 + " | "; }
-                    footer8 = dataRowView[settings.part.extraColumn2].ToString();
-                    if (!string.IsNullOrEmpty(footer8))
+                    if (footer != "") { footer = footer + " | "; }
+                    extraText2 = dataRowView[settings.part.extraColumn2].ToString();
+                    if (!string.IsNullOrEmpty(extraText2))
                     {
                         // clean lookup columns
-                        int inr = footer8.IndexOf(";#");
-                        if (inr>0) {footer8=footer8.Substring(inr+2);}
+                        int inr = extraText2.IndexOf(";#");
+                        if (inr>0) {extraText2=extraText2.Substring(inr+2);}
 
                         // formatting
                         if (!string.IsNullOrEmpty(settings.extraColumnFormat2))
@@ -1817,35 +1817,35 @@ namespace SeltaNia
                             // if this is a date type
                             if (settings.extraColumnFormat2 == "d")
                             {
-                                modDate = DateTime.Parse(footer8);
-                                footer8 = string.Format("{0:" + settings.extraColumnFormat2 + "}", modDate);
+                                modDate = DateTime.Parse(extraText2);
+                                extraText2 = string.Format("{0:" + settings.extraColumnFormat2 + "}", modDate);
                             }
                             else
                             {
-                                object value = footer8;
+                                object value = extraText2;
                                 decimal number;
-                                if (decimal.TryParse(footer8, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
-                                footer8 = string.Format("{0:" + settings.extraColumnFormat2 + "}", value);
+                                if (decimal.TryParse(extraText2, NumberStyles.Number, CultureInfo.InvariantCulture, out number)) { value = number; }
+                                extraText2 = string.Format("{0:" + settings.extraColumnFormat2 + "}", value);
                             }
                         }    
-                        footer1 = footer1 + SPHttpUtility.HtmlEncode(footer8);
+                        footer = footer + SPHttpUtility.HtmlEncode(extraText2);
 
                     } // may be null
 
-                        settings.part.printData = settings.part.printData + "~" + footer8;
+                        settings.part.printData = settings.part.printData + "~" + extraText2;
                     }
 
                     // add comments footer
                     if (settings.showComments)
                     {
-                        if (footer1 != "") { footer1 = footer1 + " | "; }
+                        if (footer != "") { footer = footer + " | "; }
 
-                        string ourl = siteURL + "/" + tList.RootFolder.Url;
+                        string libraryUrl = siteURL + "/" + tList.RootFolder.Url;
                         SPList list = SPContext.Current.Site.RootWeb.Lists["AEComments"];
                         SPQuery query = new SPQuery();
                         string camlQuery = "<Where><And>"
                         + "<Eq><FieldRef Name='ItemID' /><Value Type='Number'>" + iname + "</Value></Eq>"
-                        + "<Eq><FieldRef Name='Title' /><Value Type='Text'>" + ourl + "</Value></Eq>"
+                        + "<Eq><FieldRef Name='Title' /><Value Type='Text'>" + libraryUrl + "</Value></Eq>"
                         + "</And></Where>"
                         + "<OrderBy><FieldRef Name='ID' Ascending='False' /></OrderBy>";
                         if (settings.part.trace) { settings.part.dmp += "<br>CAML=" + camlQuery.Replace("<", "&lt;").Replace(">", "&gt;"); }
@@ -1855,11 +1855,11 @@ namespace SeltaNia
                         // show comment edit button:
                         string adminURL = SPContext.Current.Web.Url;
                         adminURL += "/_layouts/AECommentsWebpart/AEComments.aspx";
-                        string urll1 = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"
-                        + adminURL + "?List=" + ourl.Replace("/", "%2F") + "&itemID=" + iname + "', "
+                        string commentsLink = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"
+                        + adminURL + "?List=" + libraryUrl.Replace("/", "%2F") + "&itemID=" + iname + "', "
                         + "title:'Comments'})}tdql1();\" href='#'>";
-                        footer1 = footer1 + "<span class=AEDRcomments style='white-space:nowrap'>"
-                        + "<a " + urll1 + "<img src='"+source.imagePath+"AECommentsWebpart/comment.gif'"
+                        footer = footer + "<span class=AEDRcomments style='white-space:nowrap'>"
+                        + "<a " + commentsLink + "<img src='"+source.imagePath+"AECommentsWebpart/comment.gif'"
                         + " border=0 title='see comments..'></a>"
                         + "&nbsp;(" + numComments + ")" + "</span>";
                     }
@@ -1917,7 +1917,7 @@ namespace SeltaNia
 
                             }
 
-                            if (string.IsNullOrEmpty(footer1))
+                            if (string.IsNullOrEmpty(footer))
                             {
                                 newLit = newLit + "</tr>";
                             }
@@ -1928,10 +1928,10 @@ namespace SeltaNia
                         string newItemLayout = settings.ItemTemplate;
                         if (newItemLayout == "Cards")
                         {
-                            int r1 = 10;
-                            if (settings.fabricIcons) { r1 = 5; }
+                            int iconMargin = 10;
+                            if (settings.fabricIcons) { iconMargin = 5; }
                             newItemLayout = "<div class=AEDRcard style='position:relative;background:{filetypecolor};padding:8px;margin:5px;float:left;width:150px;height:80px;color:white;" + settings.part._ItemStyle + "'>";
-                            newItemLayout = newItemLayout + "<div style='float:right;margin-right:-" + r1 + "px;margin-top:-5px'>{icon}</div>";
+                            newItemLayout = newItemLayout + "<div style='float:right;margin-right:-" + iconMargin + "px;margin-top:-5px'>{icon}</div>";
                             newItemLayout = newItemLayout + "<div style='font-size:13px;clear:both;line-height:15px'>{title}</div>";
                             if (settings.part._ShowDescription) 
                             {
@@ -1955,23 +1955,23 @@ namespace SeltaNia
                         {
                             newItemLayout = "<div class=AEDRpreview style='position:relative;background-color:#eee;padding:5px;margin:5px;float:left;width:" + settings.previewW +"px;height:" + settings.previewH + "px'>";
                             int pt = 10;
-                            if (settings.part.picExt.Contains(rurl))
+                            if (settings.part.picExt.Contains(fileType))
                             {
                                 newItemLayout = newItemLayout + "<div style='width:100%;height:" + (settings.previewH-50) + "px;background-repeat:no-repeat;background-position:center;background-size:cover;background-image:url(\"" + url + "\")'></div>";
                             }
-                            else if (rurl == "pdf")
+                            else if (fileType == "pdf")
                             {         
                             newItemLayout = newItemLayout + "<iframe src='" + url + "#scrollbar=1&navpanes=0&statusbar=0&toolbar=0&view=FitH' width='100%' height='" + previewHeight + "' frameborder='0'></iframe>";
                             }
-                            else if (rurl == "txt")
+                            else if (fileType == "txt")
                             {
                                 newItemLayout = newItemLayout + "<iframe src='" + url + "' style='background-color:white;" + iframeStyle + "' frameborder='0'></iframe>";
                                 if (settings.scale != 1f) { pt = (int)(((-previewHeight / settings.scale) + previewHeight) + 9); }
                             }
-                            else if (settings.part.offExt.Contains(rurl))
+                            else if (settings.part.offExt.Contains(fileType))
                             { 
                                 string wopiFrame = siteURL + "/_layouts/15/WopiFrame2.aspx?sourcedoc="+url+"&action=embedview";
-                                if (rurl == "xlsx") { wopiFrame += "&wdHideSheetTabs=true&ActiveCell=A1&wdHideGridlines=True&wdHideHeaders=True"; }
+                                if (fileType == "xlsx") { wopiFrame += "&wdHideSheetTabs=true&ActiveCell=A1&wdHideGridlines=True&wdHideHeaders=True"; }
                                 newItemLayout = newItemLayout + "<iframe src='" + wopiFrame + "' style='background-color:white;" + iframeStyle + "' frameborder='0'></iframe>";
                                 if (settings.scale != 1f) { pt = (int)(((-previewHeight / settings.scale) + previewHeight) + 9); }
                             }
@@ -1987,14 +1987,14 @@ namespace SeltaNia
                         newItemLayout = newItemLayout.Replace("{icon}", fileImg);
 
                         newItemLayout = newItemLayout.Replace("{author}", uname);    
-                        newItemLayout = newItemLayout.Replace("{pawn}", footer2);    
-                        newItemLayout = newItemLayout.Replace("{site}", footer3);    
-                        newItemLayout = newItemLayout.Replace("{list}", footer4);    
-                        newItemLayout = newItemLayout.Replace("{date}", footer5);    
+                        newItemLayout = newItemLayout.Replace("{pawn}", presence);    
+                        newItemLayout = newItemLayout.Replace("{site}", siteText);    
+                        newItemLayout = newItemLayout.Replace("{list}", listText);    
+                        newItemLayout = newItemLayout.Replace("{date}", dateText);    
 
                         // extra column support
-                        newItemLayout = newItemLayout.Replace("{extra}", footer7);    
-                        newItemLayout = newItemLayout.Replace("{extra2}", SPHttpUtility.HtmlEncode(footer8));    
+                        newItemLayout = newItemLayout.Replace("{extra}", extraText);    
+                        newItemLayout = newItemLayout.Replace("{extra2}", SPHttpUtility.HtmlEncode(extraText2));    
 
                         // file type color support
                         if (newItemLayout.Contains("{filetypecolor}"))
@@ -2019,24 +2019,24 @@ namespace SeltaNia
                         // email document link
                         if (!string.IsNullOrEmpty(settings.mailDocument) && settings.part.SPVersion > 14)
                         {
-                            if (footer1 != "") { footer1 = footer1 + " | "; }
-                            string ourl = siteURL + "/" + tList.RootFolder.Url;
+                            if (footer != "") { footer = footer + " | "; }
+                            string libraryUrl = siteURL + "/" + tList.RootFolder.Url;
                             string email = "javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'/_layouts/15/SeltaNia/email.aspx?library=" 
-                                            + ourl.Replace("/","%2F") + "&id=" + iname + "&from=" + settings.mailFrom + "&to=" + settings.mailTo + "&subject=" + settings.mailSubj + "&body=" + settings.mailBody + "&text=" + settings.mailText;
+                                            + libraryUrl.Replace("/","%2F") + "&id=" + iname + "&from=" + settings.mailFrom + "&to=" + settings.mailTo + "&subject=" + settings.mailSubj + "&body=" + settings.mailBody + "&text=" + settings.mailText;
                             email = email + "' , title:'Send document'})}tdql1();";
-                            footer1 = footer1 + "<a class=AEDRemail href='#' onclick=\"" + email +"\">" + settings.mailDocument + "</a>";
+                            footer = footer + "<a class=AEDRemail href='#' onclick=\"" + email +"\">" + settings.mailDocument + "</a>";
                         }          
 
                         // add footer when it was prepared
-                        if (footer1 != "")
+                        if (footer != "")
                         {
                             if (settings.part.groupBy && !settings.part.tableLayout)
                             {
-                                newLit = newLit + "<br/>" + footer1;
+                                newLit = newLit + "<br/>" + footer;
                             }
                             else if (settings.part.tableLayout)
                             {
-                            newLit = newLit + source.td + footer1.Replace(" | ", "</td>" + source.td) + "</td>";
+                            newLit = newLit + source.td + footer.Replace(" | ", "</td>" + source.td) + "</td>";
                             }
                             else if (!settings.part.customLayout)
                             {
@@ -2044,7 +2044,7 @@ namespace SeltaNia
                                 {
                                     settings.footerStyle = "font-size:12px;" + settings.footerStyle;
                                 }
-                                newLit = newLit + "<tr><td valign=bottom><div class=AEDRfooter style='padding-left:5px;padding-bottom:5px;" + settings.footerStyle + "'>" + footer1 + "</div></td></tr>";
+                                newLit = newLit + "<tr><td valign=bottom><div class=AEDRfooter style='padding-left:5px;padding-bottom:5px;" + settings.footerStyle + "'>" + footer + "</div></td></tr>";
                             }
                         }
 
