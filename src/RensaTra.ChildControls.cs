@@ -41,8 +41,7 @@ namespace SeltaNia
 
             // Options is a "|"-separated list of name=value pairs. An entry without "=" keeps its
             // whole text as the name and gets an empty value.
-            string opt = _Options;
-            foreach (string s in opt.Split('|'))
+            foreach (string s in _Options.Split('|'))
             {
                 string o = s;
                 string p = "";
@@ -238,7 +237,7 @@ namespace SeltaNia
                         // replace preset tokens
                         if (preset.Contains("{uid}"))
                         {
-                            string s2 = HttpContext.Current.User.Identity.Name.ToString();
+                            string s2 = HttpContext.Current.User.Identity.Name;
                             // "jdoe@domain" and "DOMAIN\jdoe" both reduce to "jdoe". An empty
                             // result leaves the token in place.
                             if (s2.Contains("@"))

@@ -359,8 +359,6 @@ namespace SeltaNia
             //
             try
             {
-                SPSecurity.CodeToRunElevated getSites = null;
-
                 mySite = null;
                 siteName = System.Configuration.ConfigurationSettings.AppSettings["AEDR_Site"];
                 if (string.IsNullOrEmpty(siteName)) siteName = _SiteName;
@@ -379,8 +377,7 @@ namespace SeltaNia
                     {
                         multipleSiteCollections = true;
                         siteName = siteName.Replace("*","");
-                        if (getSites == null) getSites = new SPSecurity.CodeToRunElevated(this.FindSites);
-                        SPSecurity.RunWithElevatedPrivileges(getSites);
+                        SPSecurity.RunWithElevatedPrivileges(this.FindSites);
                     }
                     else
                     {
@@ -778,8 +775,7 @@ namespace SeltaNia
                     if (trace) dmp += "<hr>processing Sitecoll:" + siteColl;
                     if (aeTrace < 101) return;
 
-                    getSites = new SPSecurity.CodeToRunElevated(delegate { getSubSites(siteColl); });
-                    SPSecurity.RunWithElevatedPrivileges(getSites);
+                    SPSecurity.RunWithElevatedPrivileges(delegate { getSubSites(siteColl); });
 
                     // cleanup
                     if (!string.IsNullOrEmpty(this.siteName))

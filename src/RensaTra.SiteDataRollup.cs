@@ -590,7 +590,7 @@ namespace SeltaNia
                             string days = result.Substring(dtpos + 7, dtend - dtpos - 7);
                             if (settings.part.trace) { settings.part.dmp += "<li>nbrDays=" + days; }
                             short offset = Int16.Parse(days);
-                            System.DateTime d = System.DateTime.Today.AddDays((double)offset);
+                            System.DateTime d = System.DateTime.Today.AddDays(offset);
                             today = d.Month + "/" + d.Day + "/" + d.Year;
                             result = result.Substring(0, dtpos) + "#" + today + "#" + result.Substring(dtend + 1);
                         }
@@ -604,7 +604,7 @@ namespace SeltaNia
                             string days = result.Substring(dtpos + 7, dtend - dtpos - 7);
                             if (settings.part.trace) { settings.part.dmp += "<li>nbrDays=" + days; }
                             short offset = Int16.Parse(days);
-                            System.DateTime d = System.DateTime.Today.AddDays((double)(offset * -1) );
+                            System.DateTime d = System.DateTime.Today.AddDays(offset * -1);
                             today = d.Month + "/" + d.Day + "/" + d.Year;
                             result = result.Substring(0, dtpos) + "#" + today + "#" + result.Substring(dtend + 1);
                         }
@@ -725,13 +725,12 @@ namespace SeltaNia
 
         foreach (DataRowView dataRowView in source.dataView)
         {
-            string ctypeCol = dataRowView["ContentType"].ToString();
-            if (!string.IsNullOrEmpty(ctypeCol))
+            string ctype = dataRowView["ContentType"].ToString();
+            if (!string.IsNullOrEmpty(ctype))
             {
                 if (settings.part.trace) { settings.part.dmp += "<li>next item..."; }
                 string listId = dataRowView["ListId"].ToString();
                 if (settings.part.trace) { settings.part.dmp += "<br>ListId=" + listId; }
-                string ctype = ctypeCol;
                 if (settings.part.trace) { settings.part.dmp += "<br>ContentType=" + ctype; }
 
                 // site assets list will throw an exception when trying to access it under SharePoint OOB permissions.
@@ -1178,12 +1177,11 @@ namespace SeltaNia
                         {
 
                         string officeViewerPage = "";
-                        string relcheck = relURL.ToLower();
-                        if (relcheck.EndsWith(".docx"))
+                        if (lurl.EndsWith(".docx"))
                             { officeViewerPage = "WordViewer.aspx?id="; }
-                        else if (relcheck.EndsWith(".xlsx"))
+                        else if (lurl.EndsWith(".xlsx"))
                             { officeViewerPage = "xlviewer.aspx?id="; }
-                        else if (relcheck.EndsWith(".pptx"))
+                        else if (lurl.EndsWith(".pptx"))
                             { officeViewerPage = "PowerPoint.aspx?PowerPointView=ReadingView&amp;PresentationId="; }
 
                         if (officeViewerPage != "")

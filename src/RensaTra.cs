@@ -691,7 +691,7 @@ namespace SeltaNia {
             MyEditor ep = new MyEditor();
             ep.ID = (this.ID + "_editorPart");
             oArrayList.Add(ep);
-            return new EditorPartCollection(((ICollection)(oArrayList)));
+            return new EditorPartCollection(oArrayList);
         }
 
         /// <summary>
@@ -710,7 +710,7 @@ namespace SeltaNia {
                 // "all" value. Changing FilterNumber changes how many parameters a provider can
                 // map.
                 for (int i = 1; (i <= FilterNumber); i++) {
-                    parameters.Add(new ConsumerParameter(string.Concat("Filter Value {", i,
+                    parameters.Add(new ConsumerParameter(string.Concat(FilterNamePrefix, "{", i,
                                         "}"), (ConsumerParameterCapabilities.SupportsSingleValue | ConsumerParameterCapabilities.SupportsMultipleValues | ConsumerParameterCapabilities.SupportsAllValue)));
                 }
                 // The provider gets a read-only copy, so it cannot add or remove parameters after
