@@ -446,16 +446,16 @@ namespace SeltaNia
                 }
                 if (!string.IsNullOrEmpty(button2))
                 {
-                    int ref1 = 1;
+                    int refresh = 1;
                     // A "/norefresh" suffix passes 0 to resetAEDRfilter instead of 1.
                     if (button2.EndsWith("/norefresh"))
                     {
                         button2 = button2.Replace("/norefresh", "");
-                        ref1 = 0;
+                        refresh = 0;
                     }
                     if (trace)
                         dmp = dmp + "<li>Search Filter Reset: WP Control ID=" + this.ID;
-                    this.Controls.Add(new LiteralControl("&nbsp;<input class=\"UserButton\" type=\"button\" onclick='resetAEDRfilter(\"" + this.ID + "\"," + ref1 + ")' value='" + HttpUtility.HtmlAttributeEncode(button2) + "' />"));
+                    this.Controls.Add(new LiteralControl("&nbsp;<input class=\"UserButton\" type=\"button\" onclick='resetAEDRfilter(\"" + this.ID + "\"," + refresh + ")' value='" + HttpUtility.HtmlAttributeEncode(button2) + "' />"));
                     this.Page.ClientScript.RegisterClientScriptResource(this.GetType(), "SeltaNia.reset.js");
                 }
                  if (!string.IsNullOrEmpty(reloadButton))

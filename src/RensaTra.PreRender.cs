@@ -112,8 +112,8 @@ namespace SeltaNia
             groupByCustom = false;
             linkTarget = " target=_top";
             newFlagDays = 3;
-            string NewFlag = System.Configuration.ConfigurationSettings.AppSettings["AE_NewFlag"];
-            if (!string.IsNullOrEmpty(NewFlag)) newFlagDays = int.Parse(NewFlag);
+            string newFlagSetting = System.Configuration.ConfigurationSettings.AppSettings["AE_NewFlag"];
+            if (!string.IsNullOrEmpty(newFlagSetting)) newFlagDays = int.Parse(newFlagSetting);
             openInfopathInBrowser = false;
             ItemTemplate = "";
             footerStyle = System.Configuration.ConfigurationSettings.AppSettings["AEDR_FooterStyle"];
@@ -553,19 +553,19 @@ namespace SeltaNia
                     } while (p >= 0);
                 }
 
-                string Category = "Category";
+                string categoryColumn = "Category";
                 string category = _Category;
                 if (isTile && System.Web.HttpContext.Current.Request.QueryString["category"] != null) category = System.Web.HttpContext.Current.Request.QueryString["category"];
-                string _CatValue = category;
+                string categoryValues = category;
                 if (!string.IsNullOrEmpty(category))
                 {
                     if (category.Contains("="))
                     {
                         int p = category.IndexOf("=");
-                        _CatValue = category.Substring(p + 1);
-                        Category = System.Security.SecurityElement.Escape(category.Substring(0, p));
+                        categoryValues = category.Substring(p + 1);
+                        categoryColumn = System.Security.SecurityElement.Escape(category.Substring(0, p));
                     }
-                    query.ViewFields += "<FieldRef Name=\"" + Category + "\"/>";
+                    query.ViewFields += "<FieldRef Name=\"" + categoryColumn + "\"/>";
                 }
 
                 if (!string.IsNullOrEmpty(tabColumn)) query.ViewFields += "<FieldRef Name=\"" + tabColumn + "\"/>";
@@ -648,7 +648,7 @@ namespace SeltaNia
 
                 if (!string.IsNullOrEmpty(category))
                 {
-                    string[] catFilter = _CatValue.Split(';');
+                    string[] catFilter = categoryValues.Split(';');
                     string op = "Or";
                     if (catFilter[0].StartsWith("!")) op = "And";
                     if (catFilter.Length > 1) viewCaml += "<" + op + ">";
@@ -656,12 +656,12 @@ namespace SeltaNia
                     {
                         catFilter[i] = System.Security.SecurityElement.Escape(catFilter[i]);
                         if (catFilter[i].StartsWith("!"))
-                            viewCaml += "<Neq><FieldRef Name='" + Category + "' /><Value Type='Text'>" + catFilter[i].Substring(1) + "</Value></Neq>";
+                            viewCaml += "<Neq><FieldRef Name='" + categoryColumn + "' /><Value Type='Text'>" + catFilter[i].Substring(1) + "</Value></Neq>";
                         else
                         if (catFilter[i].StartsWith("%"))
-                            viewCaml += "<Contains><FieldRef Name='" + Category + "' /><Value Type='Text'>" + catFilter[i].Substring(1) + "</Value></Contains>";
+                            viewCaml += "<Contains><FieldRef Name='" + categoryColumn + "' /><Value Type='Text'>" + catFilter[i].Substring(1) + "</Value></Contains>";
                         else
-                            viewCaml += "<Eq><FieldRef Name='" + Category + "' /><Value Type='Text'>" + catFilter[i] + "</Value></Eq>";
+                            viewCaml += "<Eq><FieldRef Name='" + categoryColumn + "' /><Value Type='Text'>" + catFilter[i] + "</Value></Eq>";
                     }
                     if (catFilter.Length > 1) viewCaml += "</" + op + ">";
                     viewCaml += "</And>";

@@ -127,16 +127,16 @@ namespace SeltaNia {
 
     //******** KPI view *******
     if (showKPI) {
-      string ItemStyle = _ItemStyle;
-      int top = 6;
-      int bottom = 8;
+      string kpiStyle = _ItemStyle;
+      int footerBottom = 6;
+      int footerRight = 8;
       if (isTile) {
-        ItemStyle = "padding:0;width:" + HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["w"]) + "px;height:" + 
+        kpiStyle = "padding:0;width:" + HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["w"]) + "px;height:" + 
             HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["h"]) + "px;background:" +
             HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["bgc"]) + ";color:" +
             HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["color"]);
-        top = 0;
-        bottom = 0;
+        footerBottom = 0;
+        footerRight = 0;
       }
       string linkProps = "";
       if (!string.IsNullOrEmpty(kpiLink)) {
@@ -156,11 +156,11 @@ namespace SeltaNia {
         } else {
           linkProps = tooltip + " onclick=\"window.location.href='" + kpiLink + "';\"";
         }
-        ItemStyle = "cursor:pointer;" + ItemStyle;
+        kpiStyle = "cursor:pointer;" + kpiStyle;
       }
-      lit = "<div class=AEDRkpi" + linkProps + " style='" + ItemStyle + "'>" + headerText + 
+      lit = "<div class=AEDRkpi" + linkProps + " style='" + kpiStyle + "'>" + headerText + 
           "<p style='text-align:right;font-size:32px;margin:13px 0 5px 0'>" + count.ToString() + "</p>" +
-          "<p style='position:absolute;bottom:" + top + "px;right:" + bottom + "px;margin:0;font-size:12px;text-align:right;line-height:15px'>" + 
+          "<p style='position:absolute;bottom:" + footerBottom + "px;right:" + footerRight + "px;margin:0;font-size:12px;text-align:right;line-height:15px'>" + 
           footerText + "</p></div>";
       cssStyle += " .AEDRkpi {position:relative;width:125px;height:125px;padding:5px 9px 5px 5px;background:silver}";
     } else {
